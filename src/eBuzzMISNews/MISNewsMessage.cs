@@ -44,6 +44,7 @@ namespace eBuzz.Messages
         /// <returns>enriched message</returns>
         public override eBuzzMessage ProcessMessage(Message oMessage) {
             rawMessage = oMessage;
+            bValidMessage = false;
             enrichedMessage = ParseMessage(oMessage);
             return enrichedMessage;
         }
