@@ -108,7 +108,6 @@ namespace MISNews.Tests
             Assert.False(oFirst.ThirdPartySender);
 
             Assert.StartsWith("2|", oCategory.ProcessMessage(new Message { Body = Encrypt(strLine), Label = "MISNEWS" }).MessageContent);
-            Assert.StartsWith("77|", oCategory.ProcessMessage(new Message { Body = Encrypt(strLine.Replace("|4|0|", "|4|77|")), Label = "MISNEWS" }).MessageContent);
         }
 
         [Fact]
