@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Messaging;
 using System.Security.Cryptography;
@@ -159,6 +160,7 @@ namespace MISNews.Tests
             Assert.True(Program.ProcessLine(oCategory, Encrypt("0|4|42|MARKET,RESULTS|1$3,2$99|true|true|true|false|" + strDates + "Results dueàtoday|HECKYL")));
             Assert.True(Program.ProcessLine(oCategory, Encrypt("0|5|43|MARKET|3$INE002A01018|false|false|false|true|" + strDates + "Rates|ANALYST1")));
             Assert.True(Program.ProcessLine(oCategory, Encrypt("0|6|44|MARKET|RELIANCE,TCS|true|false|false|false|" + strDates + "Board meet|ANALYST1")));
+            Assert.True(Program.ProcessLine(oCategory, Encrypt("0|6|45|MARKET|INFY|true|false|false|false|" + strDates + "Unmapped|ANALYST1")));
 
             string[] arrPackets = Packets();
             Array.Sort(arrPackets);
@@ -188,7 +190,19 @@ namespace MISNews.Tests
             Assert.Equal("G2", PacketText(arrPacket, 28, 6));
             Assert.Equal("1$2$2885,1$2$11536", PacketText(arrPacket, 513, 301));
 
-            Assert.Equal(new List<string> { "0|", "0|", "0|" }, LogRows());
+            Assert.Equal(new List<string> { "0|", "0|", "0|", "1|Failed to send message since vendor codes are not mapped" }, LogRows());
+
+            // The channel stopped while its batch is sent takes no later message, nor does its gateway
+            ((DataTable)ExternalDataSrc.dcAllDataDictionary["TPA"]).DefaultView.ListChanged += (oSender, oArgs) => oChannel.StopChannel();
+            Assert.True(Program.ProcessLine(oCategory, Encrypt("0|6|46|MARKET|TCS|true|false|false|false|" + strDates + "Board meet|ANALYST1")));
+            EnqueueToChannel("5|2|1$3|true|true|false|true|" + strDates + "Buy|");
+            MISNewsGateway oGateway = (MISNewsGateway)oChannel.Gateways["BROADCAST_MISNEWS"];
+            oGateway.GatewayQueue.Enqueue(new eBuzzOutBoundMessage { Subject = "2", MessageContent = "5|2|1$3|true|true|false|true|" + strDates + "Buy|" });
+            Assert.Equal(4, Packets().Length);
+            eBuzzOutBoundMessage oWaiting;
+            Assert.True(((eBuzzOutBoundMessageQueue)eBuzzQueueManager.CreateQueue("OutBoundChannelMsgQ_0", eBuzzQueueManager.QueueTypes.OutboundMessageQueue)).TryDequeue(out oWaiting));
+            Assert.True(oGateway.GatewayQueue.TryDequeue(out oWaiting));
+            Assert.False(oGateway.GatewayQueue.TryDequeue(out oWaiting));
         }
 
         [Fact]

@@ -29,5 +29,10 @@ namespace eBuzz.BaseClassesNStructs
         {
             return messageQueue.TryDequeue(out oMessage);
         }
+
+        public bool IsEmpty
+        {
+            get { return messageQueue.IsEmpty; }
+        }
     }
 }

@@ -15,6 +15,8 @@ namespace eBuzz.Channels
         protected eBuzzQueue outputQueue;
         private int channelId;
         string channelName = string.Empty;
+        bool channelRunning = false;
+        private readonly object queueLock = new object();
         private eBuzzOutBoundMessageQEnqueueEventHandler OutBoundChannelMsgQHandler;
         public void Initialize(ChannelInfo channelInfo)
         {
@@ -106,36 +108,43 @@ namespace eBuzz.Channels
 
         private void ProcessOutBoundMessages(eBuzzOutBoundMessageEventArgs e)
         {
-            inputQueue.enqueueEvent -= OutBoundChannelMsgQHandler;
-
-            bool bIsMessageDetailsObtained = true;
-            eBuzzOutBoundMessage oEBuzzOutBoundMessage;
-            do
+            lock (queueLock)
             {
-                try
-                {
-                    bIsMessageDetailsObtained = inputQueue.TryDequeue(out oEBuzzOutBoundMessage);
-                    if (bIsMessageDetailsObtained)
-                    {
-                        LoadChannelFormatter(oEBuzzOutBoundMessage.MessageCatCode, oEBuzzOutBoundMessage.GroupId);
-                        // Format the message according to the post filter template configured
-                        eBuzzOutBoundMessage sMessageFrmt = FormatMessage(oEBuzzOutBoundMessage);
+                inputQueue.enqueueEvent -= OutBoundChannelMsgQHandler;
 
-                        // Send the message for all the Gateways configured for the Channel
-                        foreach (MISNewsGateway gatewayInstance in gatewayList.Values)
+                bool bIsMessageDetailsObtained = true;
+                eBuzzOutBoundMessage oEBuzzOutBoundMessage;
+                do
+                {
+                    try
+                    {
+                        bIsMessageDetailsObtained = inputQueue.TryDequeue(out oEBuzzOutBoundMessage);
+                        if (bIsMessageDetailsObtained)
                         {
-                            gatewayInstance.GatewayQueue.Enqueue(sMessageFrmt);
-                            break; // Send message only to a single gateway
+                            LoadChannelFormatter(oEBuzzOutBoundMessage.MessageCatCode, oEBuzzOutBoundMessage.GroupId);
+                            // Format the message according to the post filter template configured
+                            eBuzzOutBoundMessage sMessageFrmt = FormatMessage(oEBuzzOutBoundMessage);
+
+                            // Send the message for all the Gateways configured for the Channel
+                            foreach (MISNewsGateway gatewayInstance in gatewayList.Values)
+                            {
+                                gatewayInstance.GatewayQueue.Enqueue(sMessageFrmt);
+                                break; // Send message only to a single gateway
+                            }
                         }
                     }
-                }
-                catch (Exception Ex)
-                {
-                    LogWriter.WriteErrorLog("MISNewsChannel.cs", "MISNewsChannel", "ProcessOutBoundMessages", Ex.ToString());
-                }
-            } while (bIsMessageDetailsObtained);
+                    catch (Exception Ex)
+                    {
+                        LogWriter.WriteErrorLog("MISNewsChannel.cs", "MISNewsChannel", "ProcessOutBoundMessages", Ex.ToString());
+                    }
+                } while (bIsMessageDetailsObtained);
 
-            inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
+                if (channelRunning)
+                    inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
+                // A message enqueued while the handler was off raised no event
+                if (channelRunning && !inputQueue.IsEmpty)
+                    ProcessOutBoundMessages(e);
+            }
         }
 
         public void AddGateway(IGateway gateway)
@@ -190,12 +199,20 @@ namespace eBuzz.Channels
                     LogWriter.WriteErrorLog("MISNewsChannel.cs", "MISNewsChannel", "StartChannel", Ex.ToString());
                 }
             }
-            inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
+            lock (queueLock)
+            {
+                channelRunning = true;
+                inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
+            }
         }
 
         public void StopChannel()
         {
-            inputQueue.enqueueEvent -= OutBoundChannelMsgQHandler;
+            lock (queueLock)
+            {
+                channelRunning = false;
+                inputQueue.enqueueEvent -= OutBoundChannelMsgQHandler;
+            }
 
             foreach (MISNewsGateway gatewayInstance in gatewayList.Values)
             {

@@ -21,6 +21,7 @@ namespace eBuzz.Gateways
         protected MessageQueue outputQueue;
         TimeSpan queueTimeout;
         bool workerRunning = false;
+        private readonly object queueLock = new object();
         private int channelId;
         string gatewayName = string.Empty;
         Task msgReaderTask;
@@ -105,18 +106,28 @@ namespace eBuzz.Gateways
         public void StartGateway()
         {
             // Start the worker thread if it is not running already
-            if (!workerRunning)
+            lock (queueLock)
             {
-                workerRunning = true;
-                inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
+                if (!workerRunning)
+                {
+                    workerRunning = true;
+                    inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
+                }
             }
         }
 
         private void ProcessOutBoundMessages(eBuzzOutBoundMessageEventArgs e)
         {
-            inputQueue.enqueueEvent -= OutBoundChannelMsgQHandler;
-            ProcessMessages();
-            inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
+            lock (queueLock)
+            {
+                inputQueue.enqueueEvent -= OutBoundChannelMsgQHandler;
+                ProcessMessages();
+                if (workerRunning)
+                    inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
+                // A message enqueued while the handler was off raised no event
+                if (workerRunning && !inputQueue.IsEmpty)
+                    ProcessOutBoundMessages(e);
+            }
         }
 
         private void ProcessMessages()
@@ -209,6 +220,9 @@ namespace eBuzz.Gateways
                             catch (Exception ex)
                             {
                                 LogWriter.WriteMISLog("MISLogs", "MISNewsGateway: SendBy 6- " + ex.ToString());
+                                if (GenericConfigManager.DB_MESSAGE_LOGGING_ENABLED)
+                                    MessageLogger.InsertMessageLog(oMessage, (int)MessageStatus.Failure, "Failed to send message since vendor codes are not mapped", DateTime.Now.ToString(), true);
+                                continue;
                             }
                         }
 
@@ -584,11 +598,13 @@ namespace eBuzz.Gateways
 
         public void StopGateway()
         {
-
-            if (workerRunning)
+            lock (queueLock)
             {
-                workerRunning = false;
-                inputQueue.enqueueEvent -= OutBoundChannelMsgQHandler;
+                if (workerRunning)
+                {
+                    workerRunning = false;
+                    inputQueue.enqueueEvent -= OutBoundChannelMsgQHandler;
+                }
             }
         }
 
