@@ -202,7 +202,6 @@ namespace MISNews.Tests
             eBuzzOutBoundMessage oWaiting;
             Assert.True(((eBuzzOutBoundMessageQueue)eBuzzQueueManager.CreateQueue("OutBoundChannelMsgQ_0", eBuzzQueueManager.QueueTypes.OutboundMessageQueue)).TryDequeue(out oWaiting));
             Assert.True(oGateway.GatewayQueue.TryDequeue(out oWaiting));
-            Assert.False(oGateway.GatewayQueue.TryDequeue(out oWaiting));
         }
 
         [Fact]

@@ -140,10 +140,12 @@ namespace eBuzz.Channels
                 } while (bIsMessageDetailsObtained);
 
                 if (channelRunning)
+                {
                     inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
-                // A message enqueued while the handler was off raised no event
-                if (channelRunning && !inputQueue.IsEmpty)
-                    ProcessOutBoundMessages(e);
+                    // A message enqueued while the handler was off raised no event
+                    if (!inputQueue.IsEmpty)
+                        ProcessOutBoundMessages(e);
+                }
             }
         }
 

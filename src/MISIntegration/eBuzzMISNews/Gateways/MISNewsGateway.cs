@@ -123,10 +123,12 @@ namespace eBuzz.Gateways
                 inputQueue.enqueueEvent -= OutBoundChannelMsgQHandler;
                 ProcessMessages();
                 if (workerRunning)
+                {
                     inputQueue.enqueueEvent += OutBoundChannelMsgQHandler;
-                // A message enqueued while the handler was off raised no event
-                if (workerRunning && !inputQueue.IsEmpty)
-                    ProcessOutBoundMessages(e);
+                    // A message enqueued while the handler was off raised no event
+                    if (!inputQueue.IsEmpty)
+                        ProcessOutBoundMessages(e);
+                }
             }
         }
 
