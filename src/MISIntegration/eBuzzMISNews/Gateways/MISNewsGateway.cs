@@ -162,10 +162,10 @@ namespace eBuzz.Gateways
                                     string[] arrActiveMktSegID = arrMarketSegmentID[i].Split('$');
                                     arrActiveMktSegID[0] = GetMappedMktSegmentID(arrActiveMktSegID[0]);
                                     arrActiveMktSegID[1] = GetMappedMktSegmentID(arrActiveMktSegID[1]);
-                                    arrMarketSegmentID[i] = string.Join('$'.ToString(), arrActiveMktSegID);
+                                    arrMarketSegmentID[i] = string.Join("$", arrActiveMktSegID);
                                 }
 
-                                strActiveMktSegIDs = string.Join(','.ToString(), arrMarketSegmentID);
+                                strActiveMktSegIDs = string.Join(",", arrMarketSegmentID);
 
                                 oMessage.Subject = "2";
                             }
@@ -183,10 +183,10 @@ namespace eBuzz.Gateways
                                 {
                                     string[] arrActiveMktSegID = arrMarketSegmentID[i].Split('$');
                                     arrActiveMktSegID[0] = GetMappedMktSegmentID(arrActiveMktSegID[0]);
-                                    arrMarketSegmentID[i] = string.Join('$'.ToString(), arrActiveMktSegID);
+                                    arrMarketSegmentID[i] = string.Join("$", arrActiveMktSegID);
                                 }
 
-                                strActiveMktSegIDs = string.Join(','.ToString(), arrMarketSegmentID);
+                                strActiveMktSegIDs = string.Join(",", arrMarketSegmentID);
 
                                 oMessage.Subject = "3";
                             }
@@ -325,7 +325,7 @@ namespace eBuzz.Gateways
              string Headline, string Sender, string SendBy, bool isReco)
         {
             //News data to be sent
-            bool bErrorFlag = true;
+            bool bSent = true;
             tagMISNewsStruct_TP oTPVendorNewsData = new tagMISNewsStruct_TP();
 
             try
@@ -410,8 +410,7 @@ namespace eBuzz.Gateways
                 oTPVendorNewsData.MsgHeader.TimeStamp = nlastUpdatetime;
 
                 //Send message to TP
-                byte[] arrPMessage = new byte[TPVendorNewsMsg_Size];
-                arrPMessage = StructToByte((Object)oTPVendorNewsData, oTPVendorNewsData.GetType());
+                byte[] arrPMessage = StructToByte(oTPVendorNewsData, oTPVendorNewsData.GetType());
 
                 System.Messaging.Message newMessage = new System.Messaging.Message();
                 newMessage.BodyStream.Write(arrPMessage, 0, arrPMessage.Length);
@@ -421,9 +420,9 @@ namespace eBuzz.Gateways
             catch (Exception ex)
             {
                 LogWriter.WriteErrorLog("MISNewsGateway.cs", "MISNewsGateway", "SendNewsMessage", ex.ToString());
-                bErrorFlag = false;
+                bSent = false;
             }
-            return bErrorFlag;
+            return bSent;
         }
 
         private byte[] StructToByte(object Obj, System.Type structType)
