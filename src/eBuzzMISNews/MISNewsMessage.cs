@@ -142,7 +142,7 @@ namespace eBuzz.Messages
                 var sbMsgCatIds = new StringBuilder();
 
                 if (strMsgCatCodes.Length > 0) {
-                    var listMsgCatCodes = strMsgCatCodes.Trim().Split(',').ToList().Distinct().ToList();
+                    var listMsgCatCodes = strMsgCatCodes.Split(',').Distinct().ToList();
                     var validMsgCatCodes = from element in MessageCatInfoList.Values
                         where !element.IsSystemDefined && element.IsActive
                         select element.MessageCategoryCode;
